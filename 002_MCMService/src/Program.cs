@@ -1,0 +1,13 @@
+namespace MCMService
+{
+    using System.ServiceProcess;
+
+    internal static class Program
+    {
+        private static void Main()
+        {
+            ServiceBase[] servicesToRun = new ServiceBase[] { new ValrolorConnectorMonitorService() };
+            ServiceBase.Run(servicesToRun);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System.ServiceProcess;
+
+namespace SCOMConnector
+{
+    /// <summary>
+    /// main class for SCOM Connector
+    /// </summary>
+    static class Program
+    {
+        /// <summary>
+        /// main  entry
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase[] ServicesToRun;
+            ServicesToRun = new ServiceBase[] 
+			{ 
+				new ValrolorConnectorTestService() 
+			};
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}

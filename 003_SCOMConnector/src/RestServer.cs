@@ -1,0 +1,46 @@
+using System;
+using ConnectorUtil;
+using System.ServiceModel.Web;
+using log4net;
+
+namespace SCOMConnector
+{
+    /// <summary>
+    /// Rest web server class
+    /// </summary>
+    public class RestServer
+    {
+        /// <summary>
+        /// Logger instance
+        /// </summary>
+        private static readonly ILog log = LogManager.GetLogger("FileLogger");
+        /// <summary>
+        /// Defaut constructor
+        /// </summary>
+        public RestServer()
+        {
+          
+        }
+
+        /// <summary>
+        /// Start and initialize Rest web server
+        /// </summary>
+        public void Start()
+        {
+            try
+            {
+                ScomStatusService service = new ScomStatusService();
+                WebServiceHost serviceHost = new WebServiceHost(service, new Uri(Config.Default.ScomConnectorConfig.SCOMConnectorRestUrl));
+                serviceHost.Open();
+            }
+            catch (Exception ex)
+            {
+                log.Error("Failed to initialize SCOM Connector Rest Service: " + ex.Message);
+                throw ex;
+            }
+            log.Info("Connector Rest Server started");
+
+        }
+
+    }
+}
