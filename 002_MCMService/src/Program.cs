@@ -1,3 +1,5 @@
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace MCMService
 {
     using System.ServiceProcess;

@@ -284,8 +284,8 @@ namespace SCOMConnector
                 byte[] cipherText = Convert.FromBase64String(password);
 
                 // This is the InitializationVector and Key to use for decrypting the password 
-                String sIV = "BASE64_KEY_AND_IV_PLACEHOLDER";
-                String sKey = "BASE64_KEY_AND_IV_PLACEHOLDER";
+                String sIV = "yWiTSF8IZUkDOKrd4uJf9Q==";
+                String sKey = "8lfOzuGXTNU3gA8SVa9srdvBod/m2XfCIJohigFOEfM=";
 
                 byte[] Key = Convert.FromBase64String(sKey);
                 byte[] IV = Convert.FromBase64String(sIV);

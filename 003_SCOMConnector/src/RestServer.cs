@@ -1,5 +1,7 @@
 using System;
 using ConnectorUtil;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using log4net;
 
@@ -31,6 +33,8 @@ namespace SCOMConnector
             {
                 ScomStatusService service = new ScomStatusService();
                 WebServiceHost serviceHost = new WebServiceHost(service, new Uri(Config.Default.ScomConnectorConfig.SCOMConnectorRestUrl));
+                // JSON bodies reach the Stream operations as they are
+                serviceHost.AddServiceEndpoint(typeof(IScomStatusService), new WebHttpBinding { ContentTypeMapper = new RawContentTypeMapper() }, "");
                 serviceHost.Open();
             }
             catch (Exception ex)
@@ -42,5 +46,16 @@ namespace SCOMConnector
 
         }
 
+    }
+
+    /// <summary>
+    /// Hands every request body to the operations as a raw Stream
+    /// </summary>
+    public class RawContentTypeMapper : WebContentTypeMapper
+    {
+        public override WebContentFormat GetMessageFormatForContentType(string contentType)
+        {
+            return WebContentFormat.Raw;
+        }
     }
 }

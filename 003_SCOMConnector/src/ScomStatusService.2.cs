@@ -16,7 +16,7 @@ namespace SCOMConnector
 {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single, IncludeExceptionDetailInFaults = true)]
-    public class ScomStatusService : IScomStatusService
+    public partial class ScomStatusService : IScomStatusService
     {
         #region Variables
 

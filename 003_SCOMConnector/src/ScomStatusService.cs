@@ -11,14 +11,8 @@ namespace SCOMConnector
     /// <summary>
     /// Rest Interface implementation
     /// </summary>
-    [ServiceContract]
-    public class ScomStatusService
+    public partial class ScomStatusService
     {
-        /// <summary>
-        /// Logger
-        /// </summary>
-        private static readonly ILog log = LogManager.GetLogger("FileLogger");
-
         /// <summary>
         /// Receives the last poll status from the sibling connector
         /// </summary>

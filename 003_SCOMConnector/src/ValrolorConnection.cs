@@ -59,7 +59,7 @@ namespace SCOMConnector
         /// </summary>
         public ValrolorConnection()
         {
-            valrolorThread = new Thread(new ThreadStart(SendToValrolor));
+            valrolorThread = new Thread(new ThreadStart(RunValrolorThread));
             errorId = Guid.NewGuid().ToString();
             log.Debug("Initialized Valrolor Connection");
         }
@@ -97,8 +97,13 @@ namespace SCOMConnector
         {
             try
             {
-                if (valrolorThread != null)
+                isShutdown = true;
+                if (valrolorThread != null && valrolorThread != Thread.CurrentThread)
+                {
+                    // wakes the thread where it waits for data
+                    valrolorThread.Interrupt();
                     valrolorThread.Join(30000);//set time out for 30sec
+                }
                 log.Info("Valrolor operations stopped");
             }
             catch (System.Threading.ThreadAbortException ex)
@@ -111,6 +116,21 @@ namespace SCOMConnector
                 throw ex;
             }
 
+        }
+
+        /// <summary>
+        /// Valrolor thread, which StopValrolorOperations interrupts wherever it waits
+        /// </summary>
+        private void RunValrolorThread()
+        {
+            try
+            {
+                SendToValrolor();
+            }
+            catch (ThreadInterruptedException)
+            {
+                log.Debug("Valrolor thread interrupted");
+            }
         }
 
         /// <summary>
@@ -186,6 +206,10 @@ namespace SCOMConnector
                         }
 
                     }
+                }
+                catch (ThreadInterruptedException)
+                {
+                    log.Debug("Valrolor thread interrupted");
                 }
                 catch (Exception ex)
                 {

@@ -109,7 +109,7 @@ namespace SCOMConnector {
         {
             try
             {
-                if (mq.Count == 0)
+                while (mq.Count == 0)
                 {
                     event_1.WaitOne();
                 }

@@ -1,0 +1,96 @@
+using SCOMConnector;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Tests
+{
+    public class ScomPollingTests
+    {
+        [Fact]
+        public void PollSendsNewAlertsAndEventsToValrolorOnce()
+        {
+            DateTime lastModified = new DateTime(2026, 12, 1, 10, 0, 0, 123, DateTimeKind.Utc);
+            Support.WriteScomServer("scom-poll", lastModified);
+            Support.NewConfig(Support.ScomServer("scom-poll", 1));
+            int stops = 0;
+            using (Listener valrolor = new Listener())
+            {
+                SCOMConnector.Config.Default.ScomConnectorConfig.ValrolorServers.Add(new ConnectorUtil.ValrolorServerDetail { ValrolorUrl = valrolor.Url });
+                ValrolorConnection valrolorConnection = new ValrolorConnection(() => stops++);
+                ScomOperations operations = new ScomOperations(() => stops++, valrolorConnection);
+                valrolorConnection.StartValrolorOperations();
+                operations.ProcessScomOperations(SCOMConnector.Config.Default.ScomConnectorConfig.ScomServers[0]);
+                try
+                {
+                    Assert.True(Support.WaitFor(() => SCOMConnector.Config.Default.EventsCount == 1));
+                    System.Threading.Thread.Sleep(2500);
+                    Assert.Equal(2, valrolor.Bodies.Count);
+                    Assert.Contains("\"SCOMType\": \"Alert\"", valrolor.Bodies.ElementAt(0));
+                    Assert.Contains("\"Name\":\"Disk full\"", valrolor.Bodies.ElementAt(0));
+                    Assert.Contains("\"SCOMType\": \"Event\"", valrolor.Bodies.ElementAt(1));
+                    Assert.Equal(1, SCOMConnector.Config.Default.AlertCount);
+                    Assert.Equal(lastModified, SCOMConnector.Config.Default.ScomLastPollTimeConfig.LastPollTimeAlert);
+                    Assert.Equal(lastModified.AddSeconds(5), SCOMConnector.Config.Default.ScomLastPollTimeConfig.LastPollTimeEvent);
+                    Assert.Equal(0, stops);
+                }
+                finally
+                {
+                    operations.StopScomOperations();
+                    valrolorConnection.StopValrolorOperations();
+                }
+            }
+        }
+
+        [Fact]
+        public void EventPostSetsTheAlertStateOnItsServer()
+        {
+            Guid alertId = Support.WriteScomServer("scom-post", DateTime.UtcNow);
+            Support.NewConfig(Support.ScomServer("scom-post", 1));
+            ScomConnection connection = new ScomConnection(SCOMConnector.Config.Default.ScomConnectorConfig.ScomServers[0]);
+            Assert.True(connection.IsConnected);
+            ScomConnectionList.ScomConnections.Add(connection);
+            ScomStatusService service = new ScomStatusService();
+            Func<string, string> post = detail => service.GetEventPost(new MemoryStream(Encoding.UTF8.GetBytes(
+                "{\"id\":\"" + alertId + "\",\"detail\":\"" + detail + "\",\"externalId\":\"scom-post\"}")));
+
+            Assert.Equal("OK", post("Unknown"));
+            Assert.Equal(0, Support.ResolutionState("scom-post", alertId));
+            Assert.Equal("OK", post("acknowledged"));
+            Assert.Equal(249, Support.ResolutionState("scom-post", alertId));
+            Assert.Equal("OK", post("Closed"));
+            Assert.Equal(255, Support.ResolutionState("scom-post", alertId));
+        }
+
+        [Fact]
+        public void FailedServerHandsOverToTheNextPriorityAndTheLastOneStopsTheConnector()
+        {
+            Support.WriteScomServer("scom-second", DateTime.UtcNow);
+            Support.NewConfig(Support.ScomServer("scom-first", 1), Support.ScomServer("scom-second", 2));
+            int stops = 0;
+            ScomOperations operations = new ScomOperations(() => stops++, new ValrolorConnection());
+            operations.ProcessScomOperations(SCOMConnector.Config.Default.ScomConnectorConfig.ScomServers[0]);
+            try
+            {
+                List<ValrolorRequest> requests = new List<ValrolorRequest>();
+                Assert.True(Support.WaitFor(() => { requests.AddRange(Support.Drain()); return requests.Any(r => r.Type == "Alert"); }));
+                Assert.Equal("SCOMNOTCONNECTED", requests[0].Type);
+                Assert.Equal("scom-first", requests[0].ScomAddress);
+                Assert.Contains("Failed to connect with SCOM Server scom-first", requests[0].ScomData);
+                Assert.Equal("scom-second", requests[1].ScomAddress);
+                Assert.Equal(0, stops);
+
+                File.Delete(Path.Combine(Support.ScomFolder, "scom-second.json"));
+                Assert.True(Support.WaitFor(() => stops == 1));
+                Assert.Contains(Support.Drain(), r => r.Type == "SCOMNOTCONNECTED" && r.ScomAddress == "scom-second");
+            }
+            finally
+            {
+                operations.StopScomOperations();
+            }
+        }
+    }
+}
