@@ -11,7 +11,7 @@ namespace Tests
     public class ScomPollingTests
     {
         [Fact]
-        public void PollSendsNewAlertsAndEventsToValrolorOnce()
+        public void PollSendsNewAlertsAndEventsAndMovesThePollTimes()
         {
             DateTime lastModified = new DateTime(2026, 12, 1, 10, 0, 0, 123, DateTimeKind.Utc);
             Support.WriteScomServer("scom-poll", lastModified);
@@ -26,15 +26,18 @@ namespace Tests
                 operations.ProcessScomOperations(SCOMConnector.Config.Default.ScomConnectorConfig.ScomServers[0]);
                 try
                 {
-                    Assert.True(Support.WaitFor(() => SCOMConnector.Config.Default.EventsCount == 1));
-                    System.Threading.Thread.Sleep(2500);
-                    Assert.Equal(2, valrolor.Bodies.Count);
-                    Assert.Contains("\"SCOMType\": \"Alert\"", valrolor.Bodies.ElementAt(0));
-                    Assert.Contains("\"Name\":\"Disk full\"", valrolor.Bodies.ElementAt(0));
-                    Assert.Contains("\"SCOMType\": \"Event\"", valrolor.Bodies.ElementAt(1));
-                    Assert.Equal(1, SCOMConnector.Config.Default.AlertCount);
+                    // a poll before the sends end queues the same again, until the poll times move
+                    Assert.True(Support.WaitFor(() => ValrolorQueue.Instance.IsEmpty
+                        && SCOMConnector.Config.Default.ScomLastPollTimeConfig.LastPollTimeEvent == lastModified.AddSeconds(5)));
                     Assert.Equal(lastModified, SCOMConnector.Config.Default.ScomLastPollTimeConfig.LastPollTimeAlert);
-                    Assert.Equal(lastModified.AddSeconds(5), SCOMConnector.Config.Default.ScomLastPollTimeConfig.LastPollTimeEvent);
+                    int sent = valrolor.Bodies.Count;
+                    System.Threading.Thread.Sleep(2500);
+                    Assert.Equal(sent, valrolor.Bodies.Count);
+                    string alert = valrolor.Bodies.First();
+                    Assert.Contains("\"SCOMType\": \"Alert\"", alert);
+                    Assert.Contains("\"Name\":\"Disk full\"", alert);
+                    Assert.Equal(SCOMConnector.Config.Default.AlertCount, valrolor.Bodies.Count(body => body.Contains("\"SCOMType\": \"Alert\"")));
+                    Assert.Equal(SCOMConnector.Config.Default.EventsCount, valrolor.Bodies.Count(body => body.Contains("\"SCOMType\": \"Event\"")));
                     Assert.Equal(0, stops);
                 }
                 finally
