@@ -135,6 +135,31 @@ namespace Tests
                 return client.UploadString(url, json);
             }
         }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        public static void WriteConnectorConfigs(ScomConnectorConfig config, SCOMLastPollTimeConfig pollTime)
+        {
+            File.WriteAllText(Path.Combine(BinFolder, "Configs", "SCOMConnectorConfig.json"), JsonConvert.SerializeObject(config));
+            File.WriteAllText(Path.Combine(BinFolder, "Configs", "SCOMLastPollTime.json"), JsonConvert.SerializeObject(pollTime));
+        }
+
+        /// <summary>
+        /// Installs SCOMConnector and MCMService with the install example
+        /// </summary>
+        public static void InstallServices()
+        {
+            string args = string.Format("InstallServices.exe SCOMConnector \"SCOM Connector\" MCMService \"HA Service\" false {0} {1}",
+                Path.Combine(BinFolder, "SCOMConnector.exe"), Path.Combine(BinFolder, "MCMService.exe"));
+            using (Process process = Process.Start(new ProcessStartInfo("mono", args) { WorkingDirectory = BinFolder, UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
     }
 
     /// <summary>

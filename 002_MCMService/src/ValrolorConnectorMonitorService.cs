@@ -261,7 +261,8 @@ namespace MCMService
                 Stream requestStream = request.GetRequestStream();
                 requestStream.Write(bytes, 0, bytes.Length);
                 requestStream.Close();
-                request.Abort();
+                // the response is awaited, since an abort can drop the post before it is sent
+                request.GetResponse().Close();
                 this.postToSecondary = true;
                 log.Info("Connector Status Sent to Secondary Connector.");
             }
