@@ -209,7 +209,8 @@ namespace SCOMConnector
                 }
                 catch (ThreadInterruptedException)
                 {
-                    log.Debug("Valrolor thread interrupted");
+                    // ends the thread in RunValrolorThread
+                    throw;
                 }
                 catch (Exception ex)
                 {

@@ -53,6 +53,14 @@ namespace System.ServiceProcess
             }
         }
 
+        /// <summary>
+        /// Where the ServiceInstaller stand-in records a service
+        /// </summary>
+        internal static string RecordFile(string serviceName)
+        {
+            return Path.Combine(StateFolder, serviceName + ".service");
+        }
+
         public static ServiceController[] GetServices()
         {
             if (!Directory.Exists(StateFolder))
@@ -66,7 +74,7 @@ namespace System.ServiceProcess
         /// </summary>
         public void Start()
         {
-            string recordFile = Path.Combine(StateFolder, ServiceName + ".service");
+            string recordFile = RecordFile(ServiceName);
             if (!File.Exists(recordFile))
                 throw new InvalidOperationException("Service " + ServiceName + " was not found.");
             string exePath = (string)JObject.Parse(File.ReadAllText(recordFile))["ExePath"];

@@ -24,19 +24,14 @@ namespace System.ServiceProcess
         {
             base.Install(stateSaver);
             Directory.CreateDirectory(ServiceController.StateFolder);
-            File.WriteAllText(RecordFile, JsonConvert.SerializeObject(
+            File.WriteAllText(ServiceController.RecordFile(ServiceName), JsonConvert.SerializeObject(
                 new { ServiceName, DisplayName, StartType, ExePath = Context.Parameters["assemblypath"] }));
         }
 
         public override void Uninstall(IDictionary savedState)
         {
             base.Uninstall(savedState);
-            File.Delete(RecordFile);
-        }
-
-        private string RecordFile
-        {
-            get { return Path.Combine(ServiceController.StateFolder, ServiceName + ".service"); }
+            File.Delete(ServiceController.RecordFile(ServiceName));
         }
     }
 
