@@ -86,10 +86,11 @@ namespace Tests
         /// <summary>
         /// Settings of a connector that runs without SCOM server and Valrolor servers; returns its URL
         /// </summary>
-        private static string WriteConnectorConfigs(bool isPrimary, SCOMLastPollTimeConfig pollTime)
+        private static string WriteConnectorConfigs(bool isPrimary, SCOMLastPollTimeConfig pollTime, string siblingConnectorUrl = null)
         {
             ScomConnectorConfig config = Support.NewConfig(Support.ScomServer("scom-none", 1));
             config.IsPrimary = isPrimary;
+            config.SiblingConnectorUrl = siblingConnectorUrl ?? config.SiblingConnectorUrl;
             config.AmountOfTimeouts = 100;
             Support.WriteConnectorConfigs(config, pollTime);
             return config.SCOMConnectorRestUrl.TrimEnd('/');
@@ -97,9 +98,7 @@ namespace Tests
 
         private static void StartAndStopConnector(Listener sibling)
         {
-            string connectorUrl = WriteConnectorConfigs(true, new SCOMLastPollTimeConfig());
-            SCOMConnector.Config.Default.ScomConnectorConfig.SiblingConnectorUrl = sibling.Url.TrimEnd('/');
-            Support.WriteConnectorConfigs(SCOMConnector.Config.Default.ScomConnectorConfig, new SCOMLastPollTimeConfig());
+            string connectorUrl = WriteConnectorConfigs(true, new SCOMLastPollTimeConfig(), sibling.Url.TrimEnd('/'));
             ValrolorConnectorTestService service = new ValrolorConnectorTestService();
             Support.Call(service, "OnStart", new object[] { null });
             Assert.True(Answers(connectorUrl + "/connector_status/"));
