@@ -69,6 +69,27 @@ namespace Tests
         }
 
         [Fact]
+        public void PollingGoesOnAfterPollsThatFailed()
+        {
+            File.WriteAllText(Path.Combine(Support.ScomFolder, "scom-flaky.json"), "the server can't answer");
+            Support.NewConfig(Support.ScomServer("scom-flaky", 1));
+            SCOMConnector.Config.Default.ScomConnectorConfig.AmountOfTimeouts = 100;
+            SCOMConnector.Config.Default.ScomConnectorConfig.MaxPollRetryAttempt = 2;
+            ScomOperations operations = new ScomOperations(() => { }, new ValrolorConnection());
+            operations.ProcessScomOperations(SCOMConnector.Config.Default.ScomConnectorConfig.ScomServers[0]);
+            try
+            {
+                System.Threading.Thread.Sleep(4500);
+                Support.WriteScomServer("scom-flaky", DateTime.UtcNow);
+                Assert.True(Support.WaitFor(() => Support.Drain().Any(r => r.Type == "Alert")));
+            }
+            finally
+            {
+                operations.StopScomOperations();
+            }
+        }
+
+        [Fact]
         public void FailedServerHandsOverToTheNextPriorityAndTheLastOneStopsTheConnector()
         {
             Support.WriteScomServer("scom-second", DateTime.UtcNow);

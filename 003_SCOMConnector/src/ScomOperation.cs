@@ -150,6 +150,7 @@ namespace SCOMConnector
             // is skipped so requests don't pile up.
             if (!scomConnection.IsWaitingServerResponse)
             {
+                bool isPollCounted = false;
                 log.Debug("Priority is " + priority);
                 // The lookup assumes some server has exactly this priority; if none does, the next
                 // line throws a NullReferenceException outside the try block.
@@ -173,11 +174,11 @@ namespace SCOMConnector
                     {
                         if (ScomConnectionList.ScomConnections.Where(s => s.ScomAddress.Equals(scomConnection.ScomAddress)).Count() == 0)
                             ScomConnectionList.ScomConnections.Add(scomConnection);
-                        // pollCount is raised on entry and lowered only after both processing
-                        // steps succeed. Polls that throw or are still running therefore leave it
-                        // raised, and once it passes MaxPollRetryAttempt the server is treated as
-                        // stuck.
+                        // pollCount is raised on entry and lowered when the poll ends, here or in
+                        // the catch below. Polls that are still running leave it raised, and once
+                        // it passes MaxPollRetryAttempt the server is treated as stuck.
                         Interlocked.Increment(ref pollCount);
+                        isPollCounted = true;
                         log.Debug("ProcessAlerts, Poll Retry Count increased to - " + pollCount);
                         if (pollCount > Config.Default.ScomConnectorConfig.MaxPollRetryAttempt)
                         {
@@ -207,6 +208,8 @@ namespace SCOMConnector
                 catch (Exception e)
                 {
                     log.Error("Failed to Process Alerts: " + e.Message);
+                    if (isPollCounted)
+                        Interlocked.Decrement(ref pollCount);
                     // The failed connection is dropped from the shared list so the next tick
                     // builds a fresh one.
                     if (ScomConnectionList.ScomConnections != null && ScomConnectionList.ScomConnections.Count > 0 && scomConnection != null)
