@@ -69,6 +69,23 @@ namespace Tests
         }
 
         [Fact]
+        public void EventPostWithoutAConnectedServerAnswersAfterTheUpdate()
+        {
+            Guid alertId = Support.WriteScomServer("scom-post-late", DateTime.UtcNow);
+            Support.NewConfig(Support.ScomServer("scom-post-late", 1));
+            ScomStatusService service = new ScomStatusService();
+            Func<string, string> post = detail => service.GetEventPost(new MemoryStream(Encoding.UTF8.GetBytes(
+                "{\"id\":\"" + alertId + "\",\"detail\":\"" + detail + "\",\"externalId\":\"scom-post-late\"}")));
+
+            Assert.Equal("OK", post("Acknowledged"));
+            Assert.Equal(249, Support.ResolutionState("scom-post-late", alertId));
+            // a listed connection that isn't connected is passed over for a configured server
+            ScomConnectionList.ScomConnections.Add(new ScomConnection(Support.ScomServer("scom-post-late", 1)));
+            Assert.Equal("OK", post("Closed"));
+            Assert.Equal(255, Support.ResolutionState("scom-post-late", alertId));
+        }
+
+        [Fact]
         public void PollingGoesOnAfterPollsThatFailed()
         {
             File.WriteAllText(Path.Combine(Support.ScomFolder, "scom-flaky.json"), "the server can't answer");

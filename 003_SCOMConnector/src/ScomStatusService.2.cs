@@ -80,6 +80,8 @@ namespace SCOMConnector
                             ThreadStart starter = delegate { doInThread(id, status, scomAddress, ref ReturnString); };
                             Thread thread = new Thread(starter);
                             thread.Start();
+                            // the answer waits for the update, which sets ReturnString
+                            thread.Join();
                         }
                         else
                         {
@@ -461,9 +463,9 @@ namespace SCOMConnector
         {
             try
             {
-                if (ScomConnectionList.ScomConnections != null && ScomConnectionList.ScomConnections.Count > 0)
+                if (ScomConnectionList.ScomConnections != null && ScomConnectionList.ScomConnections.Any(s => s.IsManagementGroupConnected))
                 {
-                    var scomConn = ScomConnectionList.ScomConnections.FirstOrDefault();
+                    var scomConn = ScomConnectionList.ScomConnections.FirstOrDefault(s => s.IsManagementGroupConnected);
                     var updateSCOM = scomConn.ScomUpdate(ID, Status);
                     if (updateSCOM)
                     {
