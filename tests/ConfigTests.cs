@@ -19,6 +19,17 @@ namespace Tests
         }
 
         [Fact]
+        public void TimeoutsRunFromTheLowerToTheUpperBound()
+        {
+            ScomConnectorConfig config = Support.NewConfig();
+            Assert.Equal(new[] { 2, 4, 8, 16, 32 }, new SCOMConnector.Config().Timouts);
+            config.LowerTimeoutBound = 1;
+            Assert.Equal(new[] { 1, 2, 6, 13, 32 }, new SCOMConnector.Config().Timouts);
+            config.MaxPollRetryAttempt = 1;
+            Assert.Equal(new[] { 1 }, new SCOMConnector.Config().Timouts);
+        }
+
+        [Fact]
         public void ValidationBuildsValrolorUrlsAndDecryptsProxyPasswords()
         {
             ScomConnectorConfig config = Support.NewConfig();

@@ -32,7 +32,7 @@ namespace SCOMConnector
 
         /// <summary>
         /// Prefix for the validation error text. ValidateConfigData appends reasons to a copy of
-        /// it, but the Version getter appends to this field itself.
+        /// it, but the Version getter appends "Version, " to this field itself, once.
         /// </summary>
         private string errorMessage = @"Failed to start SCOM Connector, Please provide these values in configuration: ";
 
@@ -84,15 +84,15 @@ namespace SCOMConnector
         }
 
         /// <summary>
-        /// Builds a geometric series from min to max, with the exponent of min stepping from 1 to
-        /// log(max)/log(min) in number-1 equal steps. For min=2, max=32, number=5 the step q is 1
-        /// and the result is 2, 4, 8, 16, 32.
+        /// Builds a geometric series from min to max, with the exponent of max/min stepping from 0
+        /// to 1 in number-1 equal steps q. For min=2, max=32, number=5 the step q is 0.25 and the
+        /// result is 2, 4, 8, 16, 32; a single delay is min.
         /// </summary>
         private int[] CalculateTimeouts(int min, int max, int number)
         {
             int[] l = new int[number];
 
-            double q = (Math.Log(max) / Math.Log(min) - 1) / (number - 1);
+            double q = number > 1 ? 1.0 / (number - 1) : 0;
 
             for (int i = 0; i < l.Length; i++)
             {
@@ -100,7 +100,7 @@ namespace SCOMConnector
                 // and the last one rounds to max.
                 if (i != number)
                 {
-                    double x = Math.Pow(min, (i * q + 1)); ;
+                    double x = min * Math.Pow((double)max / min, i * q); ;
                     l[i] = (int)Math.Round(x);
                 }
                 else { l[i] = max; }
@@ -127,8 +127,8 @@ namespace SCOMConnector
         {
             get
             {
-                // Each read while the key is empty appends "Version, " to errorMessage again.
-                if (string.IsNullOrEmpty(ConfigurationManager.AppSettings["Version"]))
+                // The first read while the key is empty appends "Version, " to errorMessage.
+                if (string.IsNullOrEmpty(ConfigurationManager.AppSettings["Version"]) && !this.errorMessage.Contains("Version, "))
                 {
                     this.errorMessage += "Version, ";
                 }
