@@ -11,9 +11,9 @@ namespace SCOMConnector {
     public sealed class ValrolorQueue 
     {
         /// <summary>
-        /// Message Holder 
+        /// Message Holder, synchronized for the threads that add and take data
         /// </summary>
-        private static readonly Queue mq = new Queue();
+        private static readonly Queue mq = Queue.Synchronized(new Queue());
 
         /// <summary>
         /// Given Singleton instance
