@@ -92,7 +92,8 @@ namespace SCOMConnector
                 }
 
                 // Removes the trailing comma after the last entry.
-                json.Remove(json.Length - 1, 1);
+                if (json[json.Length - 1] == ',')
+                    json.Remove(json.Length - 1, 1);
                 json.Append("]}'");
 
                 string finalJSON = json.ToString();

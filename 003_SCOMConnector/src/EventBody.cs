@@ -86,7 +86,8 @@ namespace SCOMConnector
             }
 
             // Drops the trailing comma left by the last entry.
-            json.Remove(json.Length - 1, 1);
+            if (json[json.Length - 1] == ',')
+                json.Remove(json.Length - 1, 1);
             json.Append("]}'");
 
             string finalJSON = json.ToString();

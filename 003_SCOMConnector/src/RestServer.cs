@@ -16,6 +16,12 @@ namespace SCOMConnector
         /// Logger instance
         /// </summary>
         private static readonly ILog log = LogManager.GetLogger("FileLogger");
+
+        /// <summary>
+        /// Opened host, closed by Stop
+        /// </summary>
+        private WebServiceHost serviceHost;
+
         /// <summary>
         /// Defaut constructor
         /// </summary>
@@ -32,7 +38,7 @@ namespace SCOMConnector
             try
             {
                 ScomStatusService service = new ScomStatusService();
-                WebServiceHost serviceHost = new WebServiceHost(service, new Uri(Config.Default.ScomConnectorConfig.SCOMConnectorRestUrl));
+                serviceHost = new WebServiceHost(service, new Uri(Config.Default.ScomConnectorConfig.SCOMConnectorRestUrl));
                 // JSON bodies reach the Stream operations as they are
                 serviceHost.AddServiceEndpoint(typeof(IScomStatusService), new WebHttpBinding { ContentTypeMapper = new RawContentTypeMapper() }, "");
                 serviceHost.Open();
@@ -44,6 +50,24 @@ namespace SCOMConnector
             }
             log.Info("Connector Rest Server started");
 
+        }
+
+        /// <summary>
+        /// Stop Rest web server
+        /// </summary>
+        public void Stop()
+        {
+            try
+            {
+                if (serviceHost != null)
+                    serviceHost.Abort();
+                log.Info("Connector Rest Server stopped");
+            }
+            catch (Exception ex)
+            {
+                log.Error("Failed to stop SCOM Connector Rest Service: " + ex.Message);
+                throw ex;
+            }
         }
 
     }

@@ -72,7 +72,7 @@ namespace SCOMConnector
             }
             catch (Exception ex)
             {
-                log.Error(string.Format("Failed to Process SCOM Operations for Server {0} : {1}", scomServerDetails.ScomAddressHost, ex.Message));
+                log.Error(string.Format("Failed to Process SCOM Operations for Server {0} : {1}", scomServerDetails?.ScomAddressHost, ex.Message));
                 throw ex;
             }
         }

@@ -279,6 +279,8 @@ namespace SCOMConnector
             }
             catch (Exception ex)
             {
+                // an error status comes with a response that holds the connection until closed
+                (ex as WebException)?.Response?.Close();
                 AddErrorDataInQueue(valrolorUrl, ex.Message);
             }
         }

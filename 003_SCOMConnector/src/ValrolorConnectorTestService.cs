@@ -229,7 +229,7 @@ namespace SCOMConnector
                     }
                     catch (Exception ex)
                     {
-                        log.Error(string.Format("Failed to connector with SCOM Server {0}: {1}", scomServer.ScomAddressHost, ex.Message));
+                        log.Error(string.Format("Failed to connector with SCOM Server {0}: {1}", scomServer?.ScomAddressHost, ex.Message));
                     }
                 }
 
@@ -264,6 +264,10 @@ namespace SCOMConnector
                 if (configUtil != null)
                 {
                     configUtil.StopThreadOperations();
+                }
+                if (restServer != null)
+                {
+                    restServer.Stop();
                 }
 
                 log.Info("SCOM connector service stopped");
