@@ -47,6 +47,7 @@ namespace MCMService
             catch (Exception exception)
             {
                 log.Error("Failed to start HA service: " + exception.Message);
+                this.Stop();
             }
         }
 
@@ -258,9 +259,10 @@ namespace MCMService
                 HttpWebRequest request = this.GetHttpWebPostRequest(Config.Default.MCMServiceConfig.ConnectorUrl + "/update_Primary_status/");
                 byte[] bytes = Encoding.UTF8.GetBytes(s);
                 request.ContentLength = bytes.Length;
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(bytes, 0, bytes.Length);
-                requestStream.Close();
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(bytes, 0, bytes.Length);
+                }
                 // the response is awaited, since an abort can drop the post before it is sent
                 request.GetResponse().Close();
                 this.postToSecondary = true;
