@@ -96,11 +96,9 @@ namespace SCOMConnector
                     json.Remove(json.Length - 1, 1);
                 json.Append("]}'");
 
-                string finalJSON = json.ToString();
-
                 // Strips every control character, including the newlines added above and any tabs
                 // or line breaks inside alert values.
-                finalJSON = overwriteControlChars(finalJSON);
+                string finalJSON = overwriteControlChars(json.ToString());
 
                 // The token is masked only in the log, never in the returned body.
                 log.Debug(string.IsNullOrEmpty(authToken) ? finalJSON : finalJSON.Replace(authToken, "****"));
@@ -117,9 +115,7 @@ namespace SCOMConnector
         #region overwriteControlChars
         private string overwriteControlChars(string finalJSON)
         {
-            finalJSON = removeControlCharacters(finalJSON);
-
-            return finalJSON;
+            return removeControlCharacters(finalJSON);
         }
         #endregion overwriteControlChars
 

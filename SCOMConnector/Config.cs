@@ -100,7 +100,7 @@ namespace SCOMConnector
                 // and the last one rounds to max.
                 if (i != number)
                 {
-                    double x = min * Math.Pow((double)max / min, i * q); ;
+                    double x = min * Math.Pow((double)max / min, i * q);
                     l[i] = (int)Math.Round(x);
                 }
                 else { l[i] = max; }
@@ -148,7 +148,7 @@ namespace SCOMConnector
             }
         }
 
-        public bool IsMoogconnected
+        public bool IsValrolorConnected
         {
             get
             {

@@ -53,13 +53,13 @@ namespace SCOMConnector
 
             json.Append("\"events\": [");
 
-            foreach (var Event in Events)
+            foreach (var monitoringEvent in Events)
             {
                 var sb = new StringBuilder();
 
                 try
                 {
-                    sb.Append(JsonConvert.SerializeObject(Event));
+                    sb.Append(JsonConvert.SerializeObject(monitoringEvent));
 
                     // Removing the final brace lets the connector object be added to the same
                     // event object, and "}}," closes both.
@@ -90,10 +90,9 @@ namespace SCOMConnector
                 json.Remove(json.Length - 1, 1);
             json.Append("]}'");
 
-            string finalJSON = json.ToString();
             // Also removes the newlines this method inserted, along with control characters inside
             // event values.
-            finalJSON = overwriteControlChars(finalJSON);
+            string finalJSON = overwriteControlChars(json.ToString());
 
             // The token is masked only in the log output.
             log.Debug(string.IsNullOrEmpty(authToken) ? finalJSON : finalJSON.Replace(authToken, "****"));
@@ -104,9 +103,7 @@ namespace SCOMConnector
         #region overwriteControlChars
         private string overwriteControlChars(string finalJSON)
         {
-            finalJSON = removeControlCharacters(finalJSON);
-
-            return finalJSON;
+            return removeControlCharacters(finalJSON);
         }
         #endregion overwriteControlChars
 

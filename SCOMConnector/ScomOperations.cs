@@ -136,8 +136,7 @@ namespace SCOMConnector
             }
             else
             {
-                // The assignment changes only the local parameter; the caller stores the result.
-                return prevPriority = prevPriority + 1;
+                return prevPriority + 1;
             }
         }
         /// <summary>
@@ -214,9 +213,9 @@ namespace SCOMConnector
                     // builds a fresh one.
                     if (ScomConnectionList.ScomConnections != null && ScomConnectionList.ScomConnections.Count > 0 && scomConnection != null)
                     {
-                        var r = ScomConnectionList.ScomConnections.Where(s => s.ScomAddress.Equals(scomConnection.ScomAddress)).FirstOrDefault();
-                        if (r != null)
-                            ScomConnectionList.ScomConnections.Remove(r);
+                        var failedConnection = ScomConnectionList.ScomConnections.Where(s => s.ScomAddress.Equals(scomConnection.ScomAddress)).FirstOrDefault();
+                        if (failedConnection != null)
+                            ScomConnectionList.ScomConnections.Remove(failedConnection);
                     }
                     log.InfoFormat("Retry attempt {0} for SCOM Server {1}", retryCount, scomConnection.ScomAddress);
                     retryCount++;
@@ -350,7 +349,7 @@ namespace SCOMConnector
                     // The event timer fires ProcessEvents, which does nothing; events are handled
                     // inside ProcessAlerts.
                     eventThread = new Timer(ProcessEvents, null, 1000, (Config.Default.ScomConnectorConfig.EventPollCycleTime * 1000));
-                    var MyThread = eventThread.InitializeLifetimeService();
+                    eventThread.InitializeLifetimeService();
                     log.Info("Event Polling Started ");
                     GC.KeepAlive(eventThread);
                 }

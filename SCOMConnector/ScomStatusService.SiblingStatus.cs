@@ -21,7 +21,7 @@ namespace SCOMConnector
         [WebInvoke(Method = "POST",
             RequestFormat = WebMessageFormat.Json,
             ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped,
-             UriTemplate = "/update_Primary_status/")]
+             UriTemplate = Routing.UPDATE_Primary_STATUS)]
         public string UpdateSCOMConnectorStatusReceiver(Stream request)
         {
 
@@ -40,9 +40,9 @@ namespace SCOMConnector
                 // Open the stream using a StreamReader for easy access.
                 StreamReader reader = new StreamReader(request);
                 // Read the content.
-                String str1 = reader.ReadToEnd();
-                SCOMLastPollTimeConfig scomLastPollTimeConfig = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(str1);
-                log.InfoFormat("Last Poll Config from Secondary Connector: {0}", str1);
+                String json = reader.ReadToEnd();
+                SCOMLastPollTimeConfig scomLastPollTimeConfig = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(json);
+                log.InfoFormat("Last Poll Config from Secondary Connector: {0}", json);
                 Config.Default.ScomLastPollTimeConfig = scomLastPollTimeConfig;
                 Config.Default.ScomLastPollTimeConfig.IsPrimaryConnectorRunning = true;
                 Config.Default.ScomLastPollTimeConfig.IsSecondaryConnectorRunning = false;

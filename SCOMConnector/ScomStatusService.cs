@@ -108,7 +108,7 @@ namespace SCOMConnector
         /// </summary>
         public string StartSecondary(Stream body)
         {
-            string contact = null;
+            string response = null;
             try
             {
                 using (StreamReader sr = new StreamReader(body))
@@ -118,13 +118,13 @@ namespace SCOMConnector
                     var scomPollConfig = GetSCOMLastPollTimeConfig(jsonReceivedFromHA);
                     if (scomPollConfig.IsPrimaryConnectorRunning && Config.Default.ScomLastPollTimeConfig != null && scomPollConfig.IsPrimaryConnectorRunning == Config.Default.ScomLastPollTimeConfig.IsPrimaryConnectorRunning)
                     {
-                        contact = SendResponseToPrimary();
+                        response = SendResponseToPrimary();
                         sr.Close();
-                        return contact;
+                        return response;
                     }
                     if (scomPollConfig.IsPrimaryConnectorRunning)
                     {
-                        contact = SendResponseToPrimary();
+                        response = SendResponseToPrimary();
                         Config.Default.ScomLastPollTimeConfig = scomPollConfig;
                         SendSecondaryStatusToValrolor();
                         log.Info("Primary Connector is running, Secondary Connector has stopped fetching data from SCOM Server");
@@ -132,14 +132,14 @@ namespace SCOMConnector
                     else if (!scomPollConfig.IsPrimaryConnectorRunning)
                     {
                         Config.Default.ScomLastPollTimeConfig = scomPollConfig;
-                        contact = "OK";
+                        response = "OK";
                         log.Info("Primary Connector is not running, Secondary Connector has started fetching data from SCOM Server");
                     }
                     else if (Config.Default.ScomLastPollTimeConfig != null)
                     {
                         Config.Default.ScomLastPollTimeConfig.IsPrimaryConnectorRunning = false;
                         log.Info("Primary Connector not running, Secondary Connector started fetching data from SCOM Server");
-                        contact = "OK";
+                        response = "OK";
                     }
                     sr.Close();
                 }
@@ -148,9 +148,9 @@ namespace SCOMConnector
             catch (Exception ex)
             {
                 log.Error(ex.Message);
-                contact = ex.Message;
+                response = ex.Message;
             }
-            return contact;
+            return response;
         }
 
         /// <summary>
@@ -169,7 +169,6 @@ namespace SCOMConnector
         {
             try
             {
-                List<string[]> mooogUpStatus = new List<string[]>();
                 StringBuilder sb = new StringBuilder();
                 sb.Append("{");
                 sb.Append("\n\"operations\": [\n");
@@ -185,8 +184,7 @@ namespace SCOMConnector
                     }
                 }
                 sb.Append("\n]}");
-                var finalJSON = sb.ToString();
-                finalJSON = OverwriteControlChars(finalJSON);
+                var finalJSON = OverwriteControlChars(sb.ToString());
                 log.Debug("finalJSON " + finalJSON);
                 return finalJSON;
             }
@@ -204,7 +202,6 @@ namespace SCOMConnector
         {
             try
             {
-                List<string[]> scomUpStatus = new List<string[]>();
                 StringBuilder sb = new StringBuilder();
                 sb.Append("{");
                 sb.Append("\n\"operations\": [\n");
@@ -223,8 +220,7 @@ namespace SCOMConnector
                 }
                 sb.Append("\n]}");
 
-                var finalJSON = sb.ToString();
-                finalJSON = OverwriteControlChars(finalJSON);
+                var finalJSON = OverwriteControlChars(sb.ToString());
                 log.Debug("finalJSON " + finalJSON);
                 return finalJSON;
             }
@@ -278,9 +274,7 @@ namespace SCOMConnector
         {
             try
             {
-                var pollTimeConfig = Config.Default.ScomLastPollTimeConfig;
-
-                var response = Newtonsoft.Json.JsonConvert.SerializeObject(pollTimeConfig);
+                var response = Newtonsoft.Json.JsonConvert.SerializeObject(Config.Default.ScomLastPollTimeConfig);
                 log.Debug("GetConnectorStatus: " + response);
                 return response;
             }
@@ -339,8 +333,7 @@ namespace SCOMConnector
         {
             try
             {
-                SCOMLastPollTimeConfig pollconfig = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(jsonReceivedFromHA);
-                return pollconfig;
+                return JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(jsonReceivedFromHA);
             }
             catch (Exception ex)
             {
@@ -358,8 +351,7 @@ namespace SCOMConnector
         {
             try
             {
-                finalJSON = RemoveControlCharacters(finalJSON);
-                return finalJSON;
+                return RemoveControlCharacters(finalJSON);
             }
             catch (Exception ex)
             {
@@ -447,7 +439,7 @@ namespace SCOMConnector
                         }
                      }
                 });
-                errorString = RemoveControlCharacters(json.ToString());
+                errorString = RemoveControlCharacters(json);
                 log.Error("Error Json created: " + errorString);
             }
             catch (Exception ex)

@@ -360,7 +360,7 @@ namespace SCOMConnector
                         }
                     }
                 });
-                jsonString = removeControlCharacters(json.ToString());
+                jsonString = removeControlCharacters(json);
                 log.Error("Error Json created: " + jsonString);
             }
             catch (Exception ex)

@@ -41,7 +41,7 @@ namespace SCOMConnector
         /// <summary>
         /// instance of SCOMConnectorConfig
         /// </summary>
-        private ScomConnectorConfig scomConnectionConfig;
+        private ScomConnectorConfig scomConnectorConfig;
 
         /// <summary>
         /// list of serverObjects
@@ -91,8 +91,8 @@ namespace SCOMConnector
                 currentDomain.UnhandledException += new UnhandledExceptionEventHandler(app_UnhandledException);
 
                 configUtil = new ConfigUtil();
-                scomConnectionConfig = configUtil.GetScomConnectorConfig();
-                Config.Default.ScomConnectorConfig = scomConnectionConfig;
+                scomConnectorConfig = configUtil.GetScomConnectorConfig();
+                Config.Default.ScomConnectorConfig = scomConnectorConfig;
                 Config.Default.ValidateConfigData();
                 restServer = new RestServer();
                 serviceException += new ConnectorException(StopScomConnector);
@@ -212,12 +212,12 @@ namespace SCOMConnector
         {
             try
             {
-                if (scomConnectionConfig != null && scomConnectionConfig.ScomServers != null && scomConnectionConfig.ScomServers.Count > 0)
+                if (scomConnectorConfig != null && scomConnectorConfig.ScomServers != null && scomConnectorConfig.ScomServers.Count > 0)
                 {
 
                     int priority = 1;
                     int i = 0;
-                    var scomServer = scomConnectionConfig.ScomServers.Where(s => s.Priority == priority).FirstOrDefault();
+                    var scomServer = scomConnectorConfig.ScomServers.Where(s => s.Priority == priority).FirstOrDefault();
 
                     try
                     {
@@ -316,8 +316,8 @@ namespace SCOMConnector
         {
             try
             {
-                int status = Config.Default.ScomConnectorConfig.ValrolorServers.Where(o => o.IsConnected == true).Count();
-                if (status == 0)
+                int connectedCount = Config.Default.ScomConnectorConfig.ValrolorServers.Where(o => o.IsConnected == true).Count();
+                if (connectedCount == 0)
                 {
                     return true;
                 }
@@ -389,7 +389,7 @@ namespace SCOMConnector
         {
             try
             {
-                HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create(Config.Default.ScomConnectorConfig.SiblingConnectorUrl + "/update_Primary_status/");
+                HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create(Config.Default.ScomConnectorConfig.SiblingConnectorUrl + Routing.UPDATE_Primary_STATUS);
                 log.Debug("Primary status data: " + postData);
                 byte[] postBytes = Encoding.UTF8.GetBytes(postData);
                 httpWebRequest.ContentType = "application/json";
@@ -421,14 +421,14 @@ namespace SCOMConnector
                 using (System.IO.StreamReader reader = new System.IO.StreamReader(dataStream))
                 {
                     // Read the content.
-                    string str1 = reader.ReadToEnd();
+                    string response = reader.ReadToEnd();
 
-                    String str2 = (string)JsonConvert.DeserializeObject(str1);
-                    SCOMLastPollTimeConfig scomLastPollTimeConfig = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(str2);
+                    String json = (string)JsonConvert.DeserializeObject(response);
+                    SCOMLastPollTimeConfig scomLastPollTimeConfig = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(json);
                     Config.Default.ScomLastPollTimeConfig = scomLastPollTimeConfig;
                     Config.Default.ScomLastPollTimeConfig.IsPrimaryConnectorRunning = true;
                     Config.Default.ScomLastPollTimeConfig.IsSecondaryConnectorRunning = false;
-                    log.Debug("SetLastTimeFromSecondary: " + str2);
+                    log.Debug("SetLastTimeFromSecondary: " + json);
                     reader.Close();
                 }
             }
@@ -446,9 +446,7 @@ namespace SCOMConnector
         {
             try
             {
-                ServiceController[] scServices;
-                scServices = ServiceController.GetServices();
-                var service = scServices.FirstOrDefault(s => s.ServiceName == scomConnectionConfig.HAServiceName);
+                var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == scomConnectorConfig.HAServiceName);
                 return (service != null);
             }
             catch (Exception ex)

@@ -23,7 +23,7 @@ namespace SCOMConnector {
         /// <summary>
         /// Event Reset
         /// </summary>
-        private static AutoResetEvent event_1 = new AutoResetEvent(false);
+        private static AutoResetEvent dataAddedEvent = new AutoResetEvent(false);
 
         /// <summary>
         /// Logger
@@ -69,7 +69,7 @@ namespace SCOMConnector {
             try
             {
                 mq.Enqueue(data);
-                event_1.Set();
+                dataAddedEvent.Set();
                 log.Debug("Data added to queue: " + data);
             }
             catch (Exception ex)
@@ -111,7 +111,7 @@ namespace SCOMConnector {
             {
                 while (mq.Count == 0)
                 {
-                    event_1.WaitOne();
+                    dataAddedEvent.WaitOne();
                 }
 
                 log.Debug("Data Fetched from Valrolor Queue");
