@@ -75,8 +75,7 @@ namespace MCMService
                 string directoryName = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 using (StreamReader reader = new StreamReader(directoryName + @"\Configs\MCMServiceConfig.json"))
                 {
-                    string str2 = reader.ReadToEnd();
-                    this.mcmServiceConfig = JsonConvert.DeserializeObject<MCMServiceConfig>(str2);
+                    this.mcmServiceConfig = JsonConvert.DeserializeObject<MCMServiceConfig>(reader.ReadToEnd());
                     reader.Close();
                 }
             }

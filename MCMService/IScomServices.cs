@@ -7,11 +7,11 @@ namespace MCMService
     [ServiceContract(Name="ScomServiceMethodsHA")]
     internal interface IScomServices
     {
-        [OperationContract, WebGet(UriTemplate="/connector_status_from_ha/", ResponseFormat=WebMessageFormat.Json, RequestFormat=WebMessageFormat.Json)]
+        [OperationContract, WebGet(UriTemplate=Routing.CONNECTOR_STATUS_FROM_HA, ResponseFormat=WebMessageFormat.Json, RequestFormat=WebMessageFormat.Json)]
         string GetConnectorStatusFromHA();
-        [OperationContract, WebGet(UriTemplate="/start_service/", ResponseFormat=WebMessageFormat.Json, RequestFormat=WebMessageFormat.Json)]
+        [OperationContract, WebGet(UriTemplate=Routing.START_SERVICE, ResponseFormat=WebMessageFormat.Json, RequestFormat=WebMessageFormat.Json)]
         string StartService();
-        [OperationContract, WebGet(UriTemplate="/stop_service/", ResponseFormat=WebMessageFormat.Json, RequestFormat=WebMessageFormat.Json)]
+        [OperationContract, WebGet(UriTemplate=Routing.STOP_SERVICE, ResponseFormat=WebMessageFormat.Json, RequestFormat=WebMessageFormat.Json)]
         string StopService();
     }
 }

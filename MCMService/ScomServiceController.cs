@@ -13,40 +13,40 @@ namespace MCMService
 
         public bool StartService()
         {
-            bool flag = false;
+            bool isStarted = false;
             try
             {
                 this.serviceController.Start();
                 log.Info("SCOM Connector service has started");
-                flag = true;
+                isStarted = true;
             }
             catch (System.Exception exception)
             {
                 log.Error("Failed to start SCOM Connector service through remote mode: " + exception.Message);
             }
-            return flag;
+            return isStarted;
         }
 
         public bool StopService()
         {
-            bool flag = false;
+            bool isStopped = false;
             try
             {
                 this.serviceController.Stop();
                 log.Info("SCOM Connector service has been stoped");
-                flag = true;
+                isStopped = true;
             }
             catch (System.Exception exception)
             {
                 log.Error("Failed to stop SCOM Connector service through remote mode " + exception.Message);
             }
-            return flag;
+            return isStopped;
         }
 
         public bool IsServiceRunning()
         {
             this.serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Config.Default.MCMServiceConfig.ConnectorName);
-            bool flag = false;
+            bool isRunning = false;
             try
             {
                 if (this.serviceController == null)
@@ -57,15 +57,15 @@ namespace MCMService
                 {
                     case ServiceControllerStatus.Running:
                         log.Info("Service is running from IsServiceRunning");
-                        flag = true;
+                        isRunning = true;
                         break;
 
                     case ServiceControllerStatus.Stopped:
-                        flag = false;
+                        isRunning = false;
                         break;
 
                     default:
-                        flag = false;
+                        isRunning = false;
                         break;
                 }
             }
@@ -73,8 +73,8 @@ namespace MCMService
             {
                 log.ErrorFormat("Failed to check {0} service status {1}", Config.Default.MCMServiceConfig.ConnectorName, exception.Message);
             }
-            log.DebugFormat("{0} Service Running status is {1}", Config.Default.MCMServiceConfig.ConnectorName, flag);
-            return flag;
+            log.DebugFormat("{0} Service Running status is {1}", Config.Default.MCMServiceConfig.ConnectorName, isRunning);
+            return isRunning;
         }
     }
 }

@@ -41,7 +41,7 @@ namespace MCMService
 
         public string StartService()
         {
-            string str = "Failed to start Service";
+            string result = "Failed to start Service";
             try
             {
                 this.log.Info("Service is running start : " + this.scomServiceController.IsServiceRunning());
@@ -49,24 +49,24 @@ namespace MCMService
                 {
                     if (this.scomServiceController.StartService())
                     {
-                        str = "Service has been started";
+                        result = "Service has been started";
                     }
                 }
                 else
                 {
-                    str = "Service is already running";
+                    result = "Service is already running";
                 }
             }
             catch (Exception exception)
             {
                 this.log.Error("Start Service: " + exception.Message);
             }
-            return str;
+            return result;
         }
 
         public string StopService()
         {
-            string str = "Failed to stop Service";
+            string result = "Failed to stop Service";
             try
             {
                 this.log.Info("Service is running stop : " + this.scomServiceController.IsServiceRunning());
@@ -74,19 +74,19 @@ namespace MCMService
                 {
                     if (this.scomServiceController.StopService())
                     {
-                        str = "Service has been stoped";
+                        result = "Service has been stoped";
                     }
                 }
                 else
                 {
-                    str = "Service is already stoped";
+                    result = "Service is already stoped";
                 }
             }
             catch (Exception exception)
             {
                 this.log.Error("Stop Service: " + exception.Message);
             }
-            return str;
+            return result;
         }
 
         public ScomServiceController ScomConnectorService

@@ -34,7 +34,7 @@ namespace MCMService
             this.haService = new HAService();
             this.scomConnectorPoll = new Timer();
             this.scomConnectorPoll.Interval = 30000.0;
-            this.scomConnectorPoll.Elapsed += new ElapsedEventHandler(this.AlertPoll_Elapsed);
+            this.scomConnectorPoll.Elapsed += new ElapsedEventHandler(this.ScomConnectorPoll_Elapsed);
         }
 
         protected override void OnStart(string[] args)
@@ -65,7 +65,7 @@ namespace MCMService
             }
         }
 
-        private void AlertPoll_Elapsed(object sender, ElapsedEventArgs e)
+        private void ScomConnectorPoll_Elapsed(object sender, ElapsedEventArgs e)
         {
             try
             {
@@ -121,14 +121,14 @@ namespace MCMService
         {
             try
             {
-                bool flag = this.IsConnectorRunning();
-                if (flag)
+                bool isRunning = this.IsConnectorRunning();
+                if (isRunning)
                 {
                     this.scomStatusService.ConnectorStatus = this.GetConnectorStatus();
                 }
                 else
                 {
-                    this.scomStatusService.ConnectorStatus.IsPrimaryConnectorRunning = flag;
+                    this.scomStatusService.ConnectorStatus.IsPrimaryConnectorRunning = isRunning;
                 }
             }
             catch (Exception exception)
@@ -142,10 +142,10 @@ namespace MCMService
         {
             try
             {
-                bool flag = this.serviceController.IsServiceRunning();
-                ServiceStatus.Default.IsConnectorRunning = flag;
-                log.Debug("Connector running status: " + flag);
-                return flag;
+                bool isRunning = this.serviceController.IsServiceRunning();
+                ServiceStatus.Default.IsConnectorRunning = isRunning;
+                log.Debug("Connector running status: " + isRunning);
+                return isRunning;
             }
             catch (Exception exception)
             {
@@ -156,11 +156,11 @@ namespace MCMService
 
         private string GetConnectorStatusFromHA()
         {
-            string str = null;
+            string json = null;
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Config.Default.MCMServiceConfig.SiblingHaUrl + "/connector_status_from_ha/");
-                log.Debug("Connector Status from HA Url: " + Config.Default.MCMServiceConfig.SiblingHaUrl + "/connector_status_from_ha/");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Config.Default.MCMServiceConfig.SiblingHaUrl + Routing.CONNECTOR_STATUS_FROM_HA);
+                log.Debug("Connector Status from HA Url: " + Config.Default.MCMServiceConfig.SiblingHaUrl + Routing.CONNECTOR_STATUS_FROM_HA);
                 using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 {
                     log.Info(response.StatusCode + " Response");
@@ -168,10 +168,10 @@ namespace MCMService
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         {
-                            str = reader.ReadToEnd();
+                            json = reader.ReadToEnd();
                             reader.Close();
                         }
-                        log.Debug("Connector Status received Json: " + str);
+                        log.Debug("Connector Status received Json: " + json);
                     }
                 }
             }
@@ -179,7 +179,7 @@ namespace MCMService
             {
                 log.Error("Failed to get connector status: " + exception.Message);
             }
-            return str;
+            return json;
         }
 
         private void GetConnectorStatus(string json)
@@ -188,8 +188,8 @@ namespace MCMService
             {
                 if (!string.IsNullOrEmpty(json))
                 {
-                    string str2 = (string)JsonConvert.DeserializeObject(json);
-                    this.connectorStatus = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(str2);
+                    string statusJson = (string)JsonConvert.DeserializeObject(json);
+                    this.connectorStatus = JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(statusJson);
                     this.connectorStatus.IsSecondaryConnectorRunning = this.IsConnectorRunning();
                 }
                 else
@@ -212,7 +212,7 @@ namespace MCMService
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Config.Default.MCMServiceConfig.ConnectorUrl + "/connector_status/");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Config.Default.MCMServiceConfig.ConnectorUrl + Routing.CONNECTOR_STATUS);
                 using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 {
                     if (response.StatusCode != HttpStatusCode.OK)
@@ -240,8 +240,8 @@ namespace MCMService
             try
             {
                 log.Info("GetConnectorStatus received Json : " + json);
-                string str2 = (string)JsonConvert.DeserializeObject(json);
-                return JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(str2);
+                string statusJson = (string)JsonConvert.DeserializeObject(json);
+                return JsonConvert.DeserializeObject<SCOMLastPollTimeConfig>(statusJson);
             }
             catch (Exception exception)
             {
@@ -254,10 +254,10 @@ namespace MCMService
         {
             try
             {
-                string s = JsonConvert.SerializeObject(this.connectorStatus);
-                log.Debug("Primary status data: " + s);
+                string json = JsonConvert.SerializeObject(this.connectorStatus);
+                log.Debug("Primary status data: " + json);
                 HttpWebRequest request = this.GetHttpWebPostRequest(Config.Default.MCMServiceConfig.ConnectorUrl + "/update_Primary_status/");
-                byte[] bytes = Encoding.UTF8.GetBytes(s);
+                byte[] bytes = Encoding.UTF8.GetBytes(json);
                 request.ContentLength = bytes.Length;
                 using (Stream requestStream = request.GetRequestStream())
                 {

@@ -67,12 +67,12 @@ namespace Tests
             try
             {
                 Assert.True(Support.WaitFor(() => Answers(connectorUrl + "/connector_status/")));
-                Support.Call(monitor, "AlertPoll_Elapsed", null, null);
+                Support.Call(monitor, "ScomConnectorPoll_Elapsed", null, null);
                 Assert.Equal(Support.Get(connectorUrl + "/connector_status/"), Support.Get(haConfig.HaServiceUrl + "connector_status_from_ha/"));
                 Assert.True(connectorStatus().IsPrimaryConnectorRunning);
 
                 haConfig.IsHaPrimary = false;
-                Support.Call(monitor, "AlertPoll_Elapsed", null, null);
+                Support.Call(monitor, "ScomConnectorPoll_Elapsed", null, null);
                 Assert.True(Support.WaitFor(() => !connectorStatus().IsPrimaryConnectorRunning && connectorStatus().IsSecondaryConnectorRunning));
             }
             finally
