@@ -48,7 +48,7 @@ namespace SCOMConnector
         /// Holds one delay per poll retry attempt. It is computed from the connector config on
         /// first read and then cached.
         /// </summary>
-        public int[] Timouts
+        public int[] Timeouts
         {
             get
             {

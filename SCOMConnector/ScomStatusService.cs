@@ -58,9 +58,9 @@ namespace SCOMConnector
                 {
                     using (StreamReader sr = new StreamReader(body))
                     {
-                        string jStringForWriting = sr.ReadToEnd();
-                        log.Debug("GetEventPost......... " + jStringForWriting);
-                        dynamic jobj = JObject.Parse(jStringForWriting);
+                        string json = sr.ReadToEnd();
+                        log.Debug("GetEventPost......... " + json);
+                        dynamic jobj = JObject.Parse(json);
                         string id = jobj.id;
                         string status = jobj.detail;
                         string scomAddress = jobj.externalId;

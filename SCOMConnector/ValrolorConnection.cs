@@ -149,7 +149,7 @@ namespace SCOMConnector
                     if (valrolorRequest != null && !string.IsNullOrEmpty(valrolorRequest.ScomData))
                     {
                         isDataSendToValrolorServer = false;
-                        Thread newProcess;
+                        Thread serverThread;
 
 
                         foreach (ValrolorServerDetail valrolorServer in Config.Default.ScomConnectorConfig.ValrolorServers)
@@ -157,8 +157,8 @@ namespace SCOMConnector
                             if (!valrolorRequest.Type.Equals(valrolorServer.Url))
                             {
 
-                                newProcess = new Thread(StatValrolorThreadOperation);
-                                valrolorThreadList.Add(newProcess);
+                                serverThread = new Thread(StartValrolorThreadOperation);
+                                valrolorThreadList.Add(serverThread);
                                 log.Debug("Valrolor Server URL : " + valrolorServer.Url);
                                 if (string.IsNullOrEmpty(valrolorServer.Url))
                                 {
@@ -174,8 +174,8 @@ namespace SCOMConnector
                                     log.Debug("Updated Valrolor Server URL: " + valrolorServer.Url);
 
                                 }
-                                newProcess.Start(valrolorServer);
-                                newProcess.Join();
+                                serverThread.Start(valrolorServer);
+                                serverThread.Join();
                             }
                         }
 
@@ -236,7 +236,7 @@ namespace SCOMConnector
         /// Valrolor Thread Operation for 1 server
         /// </summary>
         /// <param name="valrolorServer">valrolor Server Url and Status</param>
-        public void StatValrolorThreadOperation(object valrolorServer)
+        public void StartValrolorThreadOperation(object valrolorServer)
         {
             String valrolorUrl = string.Empty;
             ValrolorServerDetail valrolorServerDetailObj = null;

@@ -291,7 +291,7 @@ namespace SCOMConnector
                 {
                     if (retryCount < Config.Default.ScomConnectorConfig.MaxPollRetryAttempt)
                     {
-                        Thread.Sleep(Config.Default.Timouts[retryCount]);
+                        Thread.Sleep(Config.Default.Timeouts[retryCount]);
                         retryCount++;
                         log.Info("Failed to stop connector. Retry attempt " + retryCount);
                     }

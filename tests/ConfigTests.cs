@@ -22,11 +22,11 @@ namespace Tests
         public void TimeoutsRunFromTheLowerToTheUpperBound()
         {
             ScomConnectorConfig config = Support.NewConfig();
-            Assert.Equal(new[] { 2, 4, 8, 16, 32 }, new SCOMConnector.Config().Timouts);
+            Assert.Equal(new[] { 2, 4, 8, 16, 32 }, new SCOMConnector.Config().Timeouts);
             config.LowerTimeoutBound = 1;
-            Assert.Equal(new[] { 1, 2, 6, 13, 32 }, new SCOMConnector.Config().Timouts);
+            Assert.Equal(new[] { 1, 2, 6, 13, 32 }, new SCOMConnector.Config().Timeouts);
             config.MaxPollRetryAttempt = 1;
-            Assert.Equal(new[] { 1 }, new SCOMConnector.Config().Timouts);
+            Assert.Equal(new[] { 1 }, new SCOMConnector.Config().Timeouts);
         }
 
         [Fact]
